@@ -147,6 +147,34 @@ namespace ConnPtsLib
         #endregion
     }
 
+    internal sealed partial class _ITestClassEvents_EventProvider
+    {
+        // Unadvises every sink still held by its cookie and releases the connection point.
+        void Finalize()
+        {
+            System.Threading.Monitor.Enter(this);
+
+            try
+            {
+                if (m_ConnectionPoint != null)
+                {
+                    foreach (_ITestClassEvents_SinkHelper helper in m_aEventSinkHelpers)
+                    {
+                        m_ConnectionPoint.Unadvise(helper.m_dwCookie);
+                    }
+                    Marshal.ReleaseComObject(m_ConnectionPoint);
+                }
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this);
+            }
+        }
+    }
+
     [ComImport, TypeLibType(TypeLibTypeFlags.FDispatchable), Guid("C70F73DB-77B2-467F-9192-AC9D63EC12C5"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface _ITestClassEvents
     {
@@ -166,6 +194,22 @@ namespace ConnPtsLib
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(1)]
         public virtual extern void Start();
+    }
+
+    public partial class TestClassClass
+    {
+        public virtual extern event _ITestClassEvents_GotMessageEventHandler GotMessage;
+    }
+
+    [ComImport, Guid("972521F9-4766-47DD-B28A-62A8FF99D244"), CoClass(typeof(TestClassClass))]
+    public interface TestClass : ITestClass, _ITestClassEvents_Event
+    {
+    }
+
+    [ComEventInterface(typeof(_ITestClassEvents), typeof(_ITestClassEvents_EventProvider))]
+    public interface _ITestClassEvents_Event
+    {
+        event _ITestClassEvents_GotMessageEventHandler GotMessage;
     }
 
     [ComImport,

@@ -15,6 +15,12 @@ namespace PortSniffLib {
     }
     
     [ComImport()]
+    [Guid("0A590994-997C-4B35-B679-1A2B3109B053")]
+    [CoClass(typeof(PortSnifferServerClass))]
+    public interface PortSnifferServer : IPortSnifferServer, _IPortSnifferServerEvents_Event {
+    }
+    
+    [ComImport()]
     [ClassInterface(ClassInterfaceType.None)]
     [TypeLibType(2)]
     [Guid("9628E269-452A-4F42-B80C-B3CA15F06FA2")]
@@ -23,6 +29,8 @@ namespace PortSniffLib {
         [DispId(1)]
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void Start();
+        
+        public virtual extern event _IPortSnifferServerEvents_AlarmEventHandler Alarm;
     }
 
     [ComImport()]
@@ -36,7 +44,12 @@ namespace PortSniffLib {
         void Alarm([In()] int i);
     }
 
-    [TypeLibType(16)]
+    [ComEventInterface(typeof(_IPortSnifferServerEvents), typeof(_IPortSnifferServerEvents_EventProvider))]
+    public interface _IPortSnifferServerEvents_Event {
+        
+        event _IPortSnifferServerEvents_AlarmEventHandler Alarm;
+    }
+
     [ComVisible(false)]
     public delegate void _IPortSnifferServerEvents_AlarmEventHandler([In()] int i);
 
@@ -152,6 +165,40 @@ namespace PortSniffLib {
         public void Dispose() {
             this.GetType().GetMethod("Finalize", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(this, null);
             System.GC.SuppressFinalize(this);
+        }
+    }
+    
+    internal sealed partial class _IPortSnifferServerEvents_EventProvider {
+        
+        event _IPortSnifferServerEvents_AlarmEventHandler _IPortSnifferServerEvents_Event.Alarm {
+            add {
+                add_Alarm(value);
+            }
+            remove {
+                remove_Alarm(value);
+            }
+        }
+        
+        /// <summary>
+        /// Releases the connection point: every sink still advised is unadvised by its cookie.
+        /// </summary>
+        ~_IPortSnifferServerEvents_EventProvider() {
+            System.Threading.Monitor.Enter(this);
+            try {
+                if ((m_ConnectionPoint != null)) {
+                    int tempCount = m_aEventSinkHelpers.Count;
+                    for (int i = 0; (i < tempCount); i = (i + 1)) {
+                        _IPortSnifferServerEvents_SinkHelper tempSinkHelper = ((_IPortSnifferServerEvents_SinkHelper)(m_aEventSinkHelpers[i]));
+                        m_ConnectionPoint.Unadvise(tempSinkHelper.m_dwCookie);
+                    }
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
+                }
+            }
+            catch (System.Exception) {
+            }
+            finally {
+                System.Threading.Monitor.Exit(this);
+            }
         }
     }
 }
