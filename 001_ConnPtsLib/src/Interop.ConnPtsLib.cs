@@ -98,7 +98,7 @@ namespace ConnPtsLib
 
                 try
                 {
-                    int count = m_aEventSinkHelpers.Count;
+                    int count = m_aEventSinkHelpers == null ? 0 : m_aEventSinkHelpers.Count;
                     // The loop stops at the first match. A handler added twice has two sinks with
                     // two cookies, so each remove takes away only one.
                     for (int i = 0; i < count; i++)

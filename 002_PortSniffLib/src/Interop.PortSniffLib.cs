@@ -125,7 +125,7 @@ namespace PortSniffLib {
         public void remove_Alarm(_IPortSnifferServerEvents_AlarmEventHandler h) {
             System.Threading.Monitor.Enter(this);
             try {
-                int tempCount = m_aEventSinkHelpers.Count;
+                int tempCount = ((m_aEventSinkHelpers != null) ? m_aEventSinkHelpers.Count : 0);
                 for (int i = 0; (i < tempCount); i = (i + 1)) {
                     _IPortSnifferServerEvents_SinkHelper tempSinkHelper = ((_IPortSnifferServerEvents_SinkHelper)(m_aEventSinkHelpers[i]));
                     if (((tempSinkHelper.m_AlarmDelegate != null) 
