@@ -12,13 +12,11 @@ namespace Stubs
         const int CONNECT_E_NOCONNECTION = unchecked((int)0x80040200);
 
         readonly SortedDictionary<int, object> sinks = new SortedDictionary<int, object>();
-        readonly UCOMIConnectionPointContainer container;
         int lastCookie;
 
-        public ConnectionPoint(Guid iid, UCOMIConnectionPointContainer container)
+        public ConnectionPoint(Guid iid)
         {
             Iid = iid;
-            this.container = container;
         }
 
         public Guid Iid { get; }
@@ -38,9 +36,9 @@ namespace Stubs
                 throw NoConnection();
         }
 
-        public void GetConnectionInterface(out Guid pIID) => pIID = Iid;
+        public void GetConnectionInterface(out Guid pIID) => throw new NotImplementedException();
 
-        public void GetConnectionPointContainer(out UCOMIConnectionPointContainer ppCPC) => ppCPC = container;
+        public void GetConnectionPointContainer(out UCOMIConnectionPointContainer ppCPC) => throw new NotImplementedException();
 
         public void EnumConnections(out UCOMIEnumConnections ppenum) => throw new NotImplementedException();
 
@@ -51,7 +49,7 @@ namespace Stubs
     {
         protected ConnectionPointContainer(Type events)
         {
-            Point = new ConnectionPoint(events.GUID, this);
+            Point = new ConnectionPoint(events.GUID);
         }
 
         protected ConnectionPoint Point { get; }
