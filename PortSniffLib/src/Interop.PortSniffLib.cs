@@ -5,7 +5,7 @@ namespace PortSniffLib {
     
     
     [ComImport()]
-    [TypeLibType(4288)]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDual)]
     [Guid("0A590994-997C-4B35-B679-1A2B3109B053")]
     public interface IPortSnifferServer {
         
@@ -22,7 +22,7 @@ namespace PortSniffLib {
     
     [ComImport()]
     [ClassInterface(ClassInterfaceType.None)]
-    [TypeLibType(2)]
+    [TypeLibType(TypeLibTypeFlags.FCanCreate)]
     [Guid("9628E269-452A-4F42-B80C-B3CA15F06FA2")]
     [ComSourceInterfaces("PortSniffLib._IPortSnifferServerEvents\0\0")]
     public class PortSnifferServerClass : IPortSnifferServer, PortSnifferServer, _IPortSnifferServerEvents_Event {
@@ -34,8 +34,8 @@ namespace PortSniffLib {
     }
 
     [ComImport()]
-    [InterfaceType(2)]
-    [TypeLibType(4096)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable)]
     [Guid("2F21143A-11C3-4768-826A-947CC524D320")]
     public interface _IPortSnifferServerEvents {
         
