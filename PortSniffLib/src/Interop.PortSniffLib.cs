@@ -72,7 +72,7 @@ namespace PortSniffLib {
         /// An alarm is passed on only to this sink's own delegate. It is ignored while none is set.
         /// </summary>
         public void Alarm(int a) {
-            if ((m_AlarmDelegate != null)) {
+            if (m_AlarmDelegate != null) {
                 m_AlarmDelegate(a);
             }
         }
@@ -88,12 +88,12 @@ namespace PortSniffLib {
         
         private void Init() {
             System.Runtime.InteropServices.UCOMIConnectionPoint tempConnectionPoint = null;
-            System.Guid tempNullableGUID = new System.Guid(new System.Byte[] {
-                        ((System.Byte)(58)), ((System.Byte)(20)), ((System.Byte)(33)), ((System.Byte)(47)), ((System.Byte)(195)), ((System.Byte)(17)), ((System.Byte)(104)), ((System.Byte)(71)), ((System.Byte)(130)), ((System.Byte)(106)), ((System.Byte)(148)), ((System.Byte)(124)), ((System.Byte)(197)), ((System.Byte)(36)), ((System.Byte)(211)), ((System.Byte)(32))});
+            System.Guid g_IPortSnifferServerEvents = new System.Guid(new System.Byte[] {
+                        58, 20, 33, 47, 195, 17, 104, 71, 130, 106, 148, 124, 197, 36, 211, 32});
             // This looks up the connection point for the events interface on the server's
             // container.
-            m_ConnectionPointContainer.FindConnectionPoint(ref tempNullableGUID, out tempConnectionPoint);
-            m_ConnectionPoint = ((System.Runtime.InteropServices.UCOMIConnectionPoint)(tempConnectionPoint));
+            m_ConnectionPointContainer.FindConnectionPoint(ref g_IPortSnifferServerEvents, out tempConnectionPoint);
+            m_ConnectionPoint = tempConnectionPoint;
             m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
         
@@ -105,14 +105,14 @@ namespace PortSniffLib {
         public void add_Alarm(_IPortSnifferServerEvents_AlarmEventHandler h) {
             System.Threading.Monitor.Enter(this);
             try {
-                if ((m_ConnectionPoint == null)) {
+                if (m_ConnectionPoint == null) {
                     Init();
                 }
                 _IPortSnifferServerEvents_SinkHelper tempSinkHelper = new _IPortSnifferServerEvents_SinkHelper();
                 int tempCookie = 0;
                 // Advise runs before the delegate is assigned, so an alarm that arrives in between
                 // reaches a sink with a null delegate and is dropped by its null check.
-                m_ConnectionPoint.Advise(((object)(tempSinkHelper)), out tempCookie);
+                m_ConnectionPoint.Advise(tempSinkHelper, out tempCookie);
                 tempSinkHelper.m_dwCookie = tempCookie;
                 tempSinkHelper.m_AlarmDelegate = h;
                 m_aEventSinkHelpers.Add(tempSinkHelper);
@@ -125,11 +125,11 @@ namespace PortSniffLib {
         public void remove_Alarm(_IPortSnifferServerEvents_AlarmEventHandler h) {
             System.Threading.Monitor.Enter(this);
             try {
-                int tempCount = ((m_aEventSinkHelpers != null) ? m_aEventSinkHelpers.Count : 0);
-                for (int i = 0; (i < tempCount); i = (i + 1)) {
-                    _IPortSnifferServerEvents_SinkHelper tempSinkHelper = ((_IPortSnifferServerEvents_SinkHelper)(m_aEventSinkHelpers[i]));
-                    if (((tempSinkHelper.m_AlarmDelegate != null) 
-                                && (tempSinkHelper.m_AlarmDelegate.Equals(h) == true))) {
+                int tempCount = m_aEventSinkHelpers != null ? m_aEventSinkHelpers.Count : 0;
+                for (int i = 0; i < tempCount; i++) {
+                    _IPortSnifferServerEvents_SinkHelper tempSinkHelper = (_IPortSnifferServerEvents_SinkHelper)m_aEventSinkHelpers[i];
+                    if (tempSinkHelper.m_AlarmDelegate != null
+                                && tempSinkHelper.m_AlarmDelegate.Equals(h)) {
                         m_aEventSinkHelpers.RemoveAt(i);
                         // Each sink was advised on its own, so its own cookie must be unadvised
                         // here.
@@ -137,7 +137,7 @@ namespace PortSniffLib {
                         // tempCount was read before RemoveAt, so a value of 1 means the list is
                         // now empty. The connection point is then released and cleared, and the
                         // next add runs Init again.
-                        if ((tempCount == 1)) {
+                        if (tempCount == 1) {
                             System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
                             m_ConnectionPoint = null;
                             m_aEventSinkHelpers = null;
@@ -159,7 +159,7 @@ namespace PortSniffLib {
         /// rather than at the first subscription.
         /// </summary>
         public _IPortSnifferServerEvents_EventProvider(object container) {
-            m_ConnectionPointContainer = ((System.Runtime.InteropServices.UCOMIConnectionPointContainer)(container));
+            m_ConnectionPointContainer = (System.Runtime.InteropServices.UCOMIConnectionPointContainer)container;
         }
         
         public void Dispose() {
@@ -185,10 +185,10 @@ namespace PortSniffLib {
         ~_IPortSnifferServerEvents_EventProvider() {
             System.Threading.Monitor.Enter(this);
             try {
-                if ((m_ConnectionPoint != null)) {
+                if (m_ConnectionPoint != null) {
                     int tempCount = m_aEventSinkHelpers.Count;
-                    for (int i = 0; (i < tempCount); i = (i + 1)) {
-                        _IPortSnifferServerEvents_SinkHelper tempSinkHelper = ((_IPortSnifferServerEvents_SinkHelper)(m_aEventSinkHelpers[i]));
+                    for (int i = 0; i < tempCount; i++) {
+                        _IPortSnifferServerEvents_SinkHelper tempSinkHelper = (_IPortSnifferServerEvents_SinkHelper)m_aEventSinkHelpers[i];
                         m_ConnectionPoint.Unadvise(tempSinkHelper.m_dwCookie);
                     }
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
