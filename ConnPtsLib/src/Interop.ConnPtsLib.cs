@@ -44,7 +44,7 @@ namespace ConnPtsLib
                                                 0x92, 0xac, 0x9d, 0x63, 0xec, 0x12,
                                                 0xc5 });
             m_ConnectionPointContainer.FindConnectionPoint(ref g_ITestClassEvents, out pCP);
-            m_ConnectionPoint = (UCOMIConnectionPoint)pCP;
+            m_ConnectionPoint = pCP;
             m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
