@@ -21,7 +21,7 @@ namespace Interface
 			RegKind_None = 2
 		}
 		private System.Type objType;
-		private Object objAdd; // to remote object
+		private Object objServer; // to remote object
 
 		[DllImport("oleaut32.dll", CharSet=CharSet.Unicode, PreserveSig=false)]
 		private static extern void LoadTypeLibEx(String strTypeLibName, RegKind regKind, 
@@ -105,7 +105,7 @@ namespace Interface
 			// at compile-time
 			System.Guid clsid = new Guid("9628E269-452A-4F42-B80C-B3CA15F06FA2");
 			objType = Type.GetTypeFromCLSID(clsid);
-			objAdd = Activator.CreateInstance(objType);
+			objServer = Activator.CreateInstance(objType);
 
 			try
 			{
@@ -130,7 +130,7 @@ namespace Interface
 							// if the function matches the delegate
 							// then go ahead and add it
 							if (handler.Target != null)
-								ei.AddEventHandler(objAdd, handler);
+								ei.AddEventHandler(objServer, handler);
 						}
 					}
 				}
@@ -207,7 +207,7 @@ namespace Interface
 		{
 			// Late-bound call by name, since objType has no compile-time interface here.
 			object result = this.objType.InvokeMember("Start",
-				BindingFlags.InvokeMethod, null, this.objAdd, null);
+				BindingFlags.InvokeMethod, null, this.objServer, null);
 		}
 	}
 
