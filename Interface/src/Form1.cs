@@ -206,7 +206,7 @@ namespace Interface
 		private void Start()
 		{
 			// Late-bound call by name, since objType has no compile-time interface here.
-			object result = this.objType.InvokeMember("Start",
+			this.objType.InvokeMember("Start",
 				BindingFlags.InvokeMethod, null, this.objServer, null);
 		}
 	}
